@@ -304,6 +304,8 @@ public class DollarsManager : MonoBehaviour
         ValidateSettings();
 
         SetBackground((DollarsMarkerlessEnums.BackgroundMode)ipSettings.background);
+        flat = (MoCapMode)ipSettings.mode;
+        dac.SetMoCapMode(flat);
         if (ipSettings.mode == (int)MoCapMode.jump){
             imagestand.enabled = false;
             imageJump.enabled = true;
