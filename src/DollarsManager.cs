@@ -529,8 +529,7 @@ public class DollarsManager : MonoBehaviour
         }
 
         player = model.AddComponent<BVHAnimationLoader>();
-        // The Animator is taken from this object, not from the model.
-        player.targetAvatar = GetComponent<Animator>();
+        player.targetAvatar = model.GetComponent<Animator>();
         player.clipName = "anim1";
         player.filename = path[0];
         player.blender = false;
