@@ -30,7 +30,7 @@ namespace UnityEngine.UI
             set
             {
                 if (value != this.value)
-                    Console.WriteLine(name + ": " + value);
+                    Console.WriteLine(name + ": " + value.TrimEnd());
                 this.value = value;
             }
         }
