@@ -588,9 +588,9 @@ public class DollarsManager : MonoBehaviour
     
     void ValidateSettings()
     {
-        // Resets out-of-range values to 0 and saves them. Because the check uses >, a camID equal
-        // to the device count is still accepted. resoID must be in the range 0 to 4.
-        if (ipSettings.camID < 0 || ipSettings.camID > WebCamTexture.devices.Length){
+        // Resets out-of-range values to 0 and saves them. camID must be below the device count,
+        // resoID in the range 0 to 4.
+        if (ipSettings.camID < 0 || ipSettings.camID >= WebCamTexture.devices.Length){
             ipSettings.camID = 0;
             SaveSettings(ipSettings);
         }

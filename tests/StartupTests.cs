@@ -20,7 +20,9 @@ public class StartupTests
     [Fact]
     public void SavedValuesAreShownAndOutOfRangeIdsReset()
     {
-        using var r = new Run("{\"ip\":\"127.0.0.1\",\"port\":39539,\"mode\":1,\"facecap\":0,\"background\":1,\"camID\":3,\"resoID\":9}");
+        WebCamTexture.devices = new[] { "camera" };
+        using var r = new Run("{\"ip\":\"127.0.0.1\",\"port\":39539,\"mode\":1,\"facecap\":0,\"background\":1,\"camID\":1,\"resoID\":9}");
+        WebCamTexture.devices = new string[0];
         Assert.True(r.dm.imagestand.enabled && !r.dm.imageupper.enabled);
         Assert.True(!r.dm.FaceViewer.activeSelf && r.dm.imagefacecap.enabled && !r.dm.graph.blenshapes);
         Assert.Same(r.dm.maskShader, r.dm.solution.ma._maskShader);
