@@ -471,7 +471,7 @@ public class DollarsManager : MonoBehaviour
         recorder.scripted = true;
         recorder.blender = false;
         recorder.rootBone =
-            model.GetComponent<Animator>().GetBoneTransform((HumanBodyBones)System.Enum.Parse(typeof(HumanBodyBones), "Hips"));
+            model.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Hips);
         recorder.enforceHumanoidBones = true;
 
         // Order matters here: the bones are collected first, then the skeleton is built from them,
