@@ -554,7 +554,7 @@ public class DollarsManager : MonoBehaviour
             player.loadAnimation();
             player.anim.Play("anim1");
         }
-        catch (Exception e)
+        catch (Exception)
         {
             CalibrationText.text = stringTable.GetEntry("bvhnotcorrect").GetLocalizedString();
             return;
@@ -580,7 +580,7 @@ public class DollarsManager : MonoBehaviour
             // and is not written back here.
             ipSettings = Json.Serializer.Deserialize<IPSettings>(System.IO.File.ReadAllText(loadFilePath));
         }
-        catch (System.Exception e)
+        catch (System.Exception)
         {
             ipSettings = new IPSettings();
         }
