@@ -39,6 +39,7 @@ public class BvhTests
         Assert.True(r.dm.imagestop.enabled);
         r.Seconds(0.2f);
         Assert.True(r.dm.imagerecord.enabled);
+        System.Threading.Thread.Sleep(5);
         Scene.Type(r.dm, "ToggleBVHRecording");
         r.Seconds(0.05f);
         Assert.True(r.dm.imagerecord.enabled);
